@@ -1,22 +1,28 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using Elmevik.Models;
 using Elmevik.Services;
 using Elmevik.Views;
+using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 
 namespace Elmevik;
 
 /// <summary>
 /// The kiosk surface: the target page in a WebView2, kiosk mode, the input hooks whose corner
-/// gesture opens the admin PIN pad, and the actions behind the admin menu's tiles.
+/// gesture opens the admin PIN pad, the actions behind the admin menu's tiles, and the commands
+/// the management server sends through SyncService.
 /// </summary>
 public partial class MainWindow : Window, IAdminHost
 {
     private readonly KioskModeService _kioskMode;
     private readonly InputHookService _inputHook;
+    private readonly SyncService _sync = new();
     private bool _adminOpen;
 
     public MainWindow()
@@ -27,14 +33,63 @@ public partial class MainWindow : Window, IAdminHost
         _inputHook.AdminGesture += OpenAdmin;
         // Cookies and localStorage are kept beside the settings, so they survive restarts.
         Web.CreationProperties = new CoreWebView2CreationProperties { UserDataFolder = SettingsService.WebView2UserDataFolder };
+        Web.SourceChanged += (_, _) => _sync.ActivePageUrl = Web.Source?.ToString() ?? "";
+        // SyncService raises commands on its socket thread; they are handled on the UI thread.
+        _sync.CommandReceived += (command, payload) =>
+            Dispatcher.BeginInvoke(new Action(() => OnCommand(command, payload)));
 
         Loaded += (_, _) =>
         {
             ApplyKioskLock();
             _inputHook.Install();
             Web.Source = new Uri(Settings.TargetUrl);
+            _sync.Start();
         };
-        Closed += (_, _) => _inputHook.Dispose();
+        Closed += (_, _) =>
+        {
+            _inputHook.Dispose();
+            _sync.Dispose();
+        };
+    }
+
+    private async void OnCommand(string command, JsonElement? payload)
+    {
+        KioskLog.i(nameof(MainWindow), "Server command: " + command);
+        switch (command)
+        {
+            case "UPDATE_SETTINGS":
+                if (payload.HasValue) SettingsService.ApplySettings(payload.Value);
+                ShowSettings();
+                _sync.SendHeartbeat();
+                break;
+            case "PRELOAD_PROFILES":
+                if (payload.HasValue && payload.Value.TryGetProperty("profiles", out var profiles))
+                    SettingsService.SavePreloadedProfiles(profiles.Deserialize<List<ExperienceProfile>>(ExperienceProfile.JsonOptions) ?? new());
+                break;
+            case "ACTIVATE_PROFILE":
+                var id = payload.HasValue && payload.Value.TryGetProperty("profileId", out var pid) ? pid.GetString() : null;
+                var profile = SettingsService.GetPreloadedProfiles().FirstOrDefault(p => p.Id == id);
+                if (profile != null) ApplyProfile(profile);
+                else KioskLog.w(nameof(MainWindow), "ACTIVATE_PROFILE: no preloaded profile " + id);
+                break;
+            case "DEVICE_PAIRED":
+                KioskLog.i(nameof(MainWindow), "Device paired with the server");
+                break;
+            case "RELOAD":
+                ReloadPage();
+                break;
+            case "SCREENSHOT":
+                if (Web.CoreWebView2 == null) break;
+                using (var png = new MemoryStream())
+                {
+                    await Web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, png);
+                    _sync.UploadScreenshot(Convert.ToBase64String(png.ToArray()));
+                }
+                break;
+            default:
+                KioskLog.w(nameof(MainWindow), "Unknown server command ignored: " + command);
+                break;
+        }
     }
 
     private void OpenAdmin()
@@ -67,7 +122,8 @@ public partial class MainWindow : Window, IAdminHost
 
     // ---------- IAdminHost ----------
 
-    public string DeviceInfo => $"Device {Settings.DeviceId} • S/N {Settings.SerialNumber} • v{AppVersion.VersionName}";
+    public string DeviceInfo =>
+        $"Device {Settings.DeviceId} • S/N {Settings.SerialNumber} • v{AppVersion.VersionName} • {(_sync.IsConnected ? "online" : "offline")}";
 
     public KioskSettings Settings => SettingsService.Current;
 
@@ -81,8 +137,14 @@ public partial class MainWindow : Window, IAdminHost
         }
         var dialog = new PromptWindow("Select Experience", "Choose what this kiosk shows", choices: profiles.Select(p => p.Name).ToList());
         if (dialog.ShowDialog() != true || dialog.Choice < 0) return;
-        SettingsService.ApplyProfile(profiles[dialog.Choice]);
+        ApplyProfile(profiles[dialog.Choice]);
+    }
+
+    private void ApplyProfile(ExperienceProfile profile)
+    {
+        SettingsService.ApplyProfile(profile);
         ShowSettings();
+        _sync.NotifyProfileSwitched(profile.Id, profile.Name, profile.TargetUrl);
     }
 
     public void ReloadPage() => Web.CoreWebView2?.Reload();
@@ -102,6 +164,7 @@ public partial class MainWindow : Window, IAdminHost
         Settings.TargetUrl = url;
         SettingsService.Save();
         Web.Source = new Uri(url);
+        _sync.SendHeartbeat();
     }
 
     public void SetServerUrl()
@@ -110,6 +173,7 @@ public partial class MainWindow : Window, IAdminHost
         if (url == null) return;
         Settings.CloudServerUrl = url;
         SettingsService.Save();
+        _sync.ReconnectNow();
     }
 
     public void PrinterSetup()
@@ -153,6 +217,7 @@ public partial class MainWindow : Window, IAdminHost
         Settings.KioskLocked = !Settings.KioskLocked;
         SettingsService.Save();
         ApplyKioskLock();
+        _sync.SendHeartbeat();
         done();
     }
 
@@ -166,6 +231,7 @@ public partial class MainWindow : Window, IAdminHost
     {
         Settings.IsPaired = !Settings.IsPaired;
         SettingsService.Save();
+        _sync.SendRegistration();
         done();
     }
 

@@ -206,6 +206,30 @@ public static class SettingsService
         }
     }
 
+    /// <summary>
+    /// Sets each setting that a key of the server's object names, matched case-insensitively, and
+    /// saves; a key that names no setting is ignored and a value of the wrong type is logged and
+    /// skipped.
+    /// </summary>
+    public static void ApplySettings(JsonElement settings)
+    {
+        foreach (var entry in settings.EnumerateObject())
+        {
+            var property = typeof(KioskSettings).GetProperty(entry.Name,
+                System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.IgnoreCase);
+            if (property == null) continue;
+            try
+            {
+                property.SetValue(Current, entry.Value.Deserialize(property.PropertyType, JsonOptions));
+            }
+            catch (JsonException ex)
+            {
+                KioskLog.w("Settings", $"Setting {entry.Name} skipped: {ex.Message}");
+            }
+        }
+        Save();
+    }
+
     // ---------- Preloaded profiles ----------
 
     public static System.Collections.Generic.List<ExperienceProfile> GetPreloadedProfiles()

@@ -323,7 +323,8 @@ public sealed class SyncService : IDisposable
         {
             var targetUrl = s.TryGetProperty("targetUrl", out var u) ? u.GetString() : null;
             // A server copy that still points to this default URL must not overwrite a custom URL
-            // stored locally; other settings in the same object still trigger an update.
+            // stored locally; other settings in the same object are still handed on, without the
+            // URL.
             bool isStaleFsGlobal = targetUrl == "https://www.familysearch.org/en/global";
             bool localHasCustomUrl = !string.IsNullOrEmpty(SettingsService.Current.TargetUrl) && SettingsService.Current.TargetUrl != "https://www.familysearch.org/en/global";
 
@@ -332,7 +333,8 @@ public sealed class SyncService : IDisposable
 
             if (urlChanged || hasOtherSettings)
             {
-                CommandReceived?.Invoke("UPDATE_SETTINGS", s.Clone());
+                CommandReceived?.Invoke("UPDATE_SETTINGS", urlChanged ? s.Clone()
+                    : JsonSerializer.SerializeToElement(s.EnumerateObject().Where(p => p.Name != "targetUrl").ToDictionary(p => p.Name, p => p.Value)));
             }
         }
     }

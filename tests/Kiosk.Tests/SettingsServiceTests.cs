@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using Elmevik.Models;
 using Elmevik.Services;
@@ -12,9 +13,7 @@ public class SettingsServiceTests
     public SettingsServiceTests()
     {
         Assert.StartsWith(Path.GetTempPath(), SettingsService.SettingsFilePath);
-        Directory.CreateDirectory(SettingsService.SettingsDirectory);
-        File.Delete(SettingsService.SettingsFilePath);
-        SettingsService.Load();
+        TestSetup.FreshSettings();
     }
 
     private static void Reload()
@@ -94,6 +93,19 @@ public class SettingsServiceTests
         Assert.Equal(45, s.ScreensaverTimeoutSec);
         // Settings that a profile does not carry keep their values.
         Assert.Equal("2468", s.AdminPin);
+    }
+
+    [Fact]
+    public void ServerSettingsSetNamedPropertiesOnly()
+    {
+        var before = JsonSerializer.Serialize(SettingsService.Current);
+        SettingsService.ApplySettings(JsonDocument.Parse("{\"noSuchSetting\":1,\"kioskLocked\":\"yes\",\"screensaverTimeoutSec\":\"60\"}").RootElement);
+        Assert.Equal(before, JsonSerializer.Serialize(SettingsService.Current));
+
+        SettingsService.ApplySettings(JsonDocument.Parse("{\"TARGETURL\":\"https://example.org/new\",\"screensaverTimeoutSec\":60}").RootElement);
+        SettingsService.Load();
+        Assert.Equal("https://example.org/new", SettingsService.Current.TargetUrl);
+        Assert.Equal(60, SettingsService.Current.ScreensaverTimeoutSec);
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
+using Elmevik.Services;
 using Xunit;
 
 // Settings and the log are process-wide statics, so the tests run one at a time.
@@ -20,5 +21,13 @@ internal static class TestSetup
         var dir = Path.Combine(Path.GetTempPath(), "kiosk-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+    }
+
+    /// <summary>Default settings, as on a first start (Load keeps the old ones when no file exists).</summary>
+    internal static void FreshSettings()
+    {
+        Directory.CreateDirectory(SettingsService.SettingsDirectory);
+        File.WriteAllText(SettingsService.SettingsFilePath, "{}");
+        SettingsService.Load();
     }
 }
