@@ -5,6 +5,9 @@ using System.Linq;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using Elmevik.Models;
 using Elmevik.Services;
 using Elmevik.Views;
@@ -14,15 +17,17 @@ using Microsoft.Web.WebView2.Wpf;
 namespace Elmevik;
 
 /// <summary>
-/// The kiosk surface: the target page in a WebView2, kiosk mode, the input hooks whose corner
-/// gesture opens the admin PIN pad, the actions behind the admin menu's tiles, and the commands
-/// the management server sends through SyncService.
+/// The kiosk surface: the target page in a WebView2 under an optional navbar, the pairing code
+/// while unpaired, a screensaver on idle, kiosk mode, the input hooks whose corner gesture opens
+/// the admin PIN pad, the actions behind the admin menu's tiles, and the commands the management
+/// server sends through SyncService.
 /// </summary>
 public partial class MainWindow : Window, IAdminHost
 {
     private readonly KioskModeService _kioskMode;
     private readonly InputHookService _inputHook;
     private readonly SyncService _sync = new();
+    private readonly DispatcherTimer _idleTimer = new();
     private bool _adminOpen;
 
     public MainWindow()
@@ -31,8 +36,20 @@ public partial class MainWindow : Window, IAdminHost
         _kioskMode = new KioskModeService(this);
         _inputHook = new InputHookService(this);
         _inputHook.AdminGesture += OpenAdmin;
+        _inputHook.Activity += OnActivity;
+        _idleTimer.Tick += (_, _) => SetScreensaver(true);
+        ScreensaverVideo.MediaEnded += (_, _) =>
+        {
+            ScreensaverVideo.Position = TimeSpan.Zero;
+            ScreensaverVideo.Play();
+        };
+        ScreensaverVideo.MediaFailed += (_, e) =>
+            KioskLog.w(nameof(MainWindow), "Screensaver video failed: " + e.ErrorException.Message);
         // Cookies and localStorage are kept beside the settings, so they survive restarts.
-        Web.CreationProperties = new CoreWebView2CreationProperties { UserDataFolder = SettingsService.WebView2UserDataFolder };
+        Web.CreationProperties = new CoreWebView2CreationProperties
+        {
+            UserDataFolder = SettingsService.WebView2UserDataFolder,
+        };
         Web.SourceChanged += (_, _) => _sync.ActivePageUrl = Web.Source?.ToString() ?? "";
         // SyncService raises commands on its socket thread; they are handled on the UI thread.
         _sync.CommandReceived += (command, payload) =>
@@ -40,9 +57,8 @@ public partial class MainWindow : Window, IAdminHost
 
         Loaded += (_, _) =>
         {
-            ApplyKioskLock();
+            ShowSettings();
             _inputHook.Install();
-            Web.Source = new Uri(Settings.TargetUrl);
             _sync.Start();
         };
         Closed += (_, _) =>
@@ -64,16 +80,19 @@ public partial class MainWindow : Window, IAdminHost
                 break;
             case "PRELOAD_PROFILES":
                 if (payload.HasValue && payload.Value.TryGetProperty("profiles", out var profiles))
-                    SettingsService.SavePreloadedProfiles(profiles.Deserialize<List<ExperienceProfile>>(ExperienceProfile.JsonOptions) ?? new());
+                    SettingsService.SavePreloadedProfiles(
+                        profiles.Deserialize<List<ExperienceProfile>>(ExperienceProfile.JsonOptions) ?? new());
                 break;
             case "ACTIVATE_PROFILE":
-                var id = payload.HasValue && payload.Value.TryGetProperty("profileId", out var pid) ? pid.GetString() : null;
+                var id = payload.HasValue && payload.Value.TryGetProperty("profileId", out var pid)
+                    ? pid.GetString()
+                    : null;
                 var profile = SettingsService.GetPreloadedProfiles().FirstOrDefault(p => p.Id == id);
                 if (profile != null) ApplyProfile(profile);
                 else KioskLog.w(nameof(MainWindow), "ACTIVATE_PROFILE: no preloaded profile " + id);
                 break;
             case "DEVICE_PAIRED":
-                KioskLog.i(nameof(MainWindow), "Device paired with the server");
+                ShowPage();
                 break;
             case "RELOAD":
                 ReloadPage();
@@ -108,11 +127,112 @@ public partial class MainWindow : Window, IAdminHost
         }
     }
 
-    /// <summary>Shows the URL and lock state of the current settings.</summary>
+    /// <summary>
+    /// Shows the URL, lock state, navbar, screensaver timeout and pairing state of the current
+    /// settings.
+    /// </summary>
     private void ShowSettings()
     {
         Web.Source = new Uri(Settings.TargetUrl);
         ApplyKioskLock();
+        ShowNavbar();
+        RestartIdleTimer();
+        ShowPage();
+    }
+
+    /// <summary>
+    /// The pairing code while unpaired, else the page. The WebView2 is a native window that WPF
+    /// can't draw over, so it is hidden while the pairing panel or the screensaver shows.
+    /// </summary>
+    private void ShowPage()
+    {
+        bool pairing = !Settings.IsPaired;
+        // The code is the suffix SyncService puts into the device's name.
+        TvPairingCode.Text = Settings.DeviceId.ToUpperInvariant()[^6..];
+        PairingPanel.Visibility = pairing ? Visibility.Visible : Visibility.Collapsed;
+        Web.Visibility = pairing || ScreensaverPanel.Visibility == Visibility.Visible
+            ? Visibility.Hidden
+            : Visibility.Visible;
+    }
+
+    private void ShowNavbar()
+    {
+        Navbar.Visibility = Settings.NavbarEnabled ? Visibility.Visible : Visibility.Collapsed;
+        if (!Settings.NavbarEnabled) return;
+        TvNavbarTitle.Text = Settings.NavbarTitle;
+        TvNavbarTitle.Foreground = ReadBrush(Settings.NavbarTextColor) ?? Brushes.White;
+        ImgNavbarLogo.Source = ReadImage(Settings.NavbarLogoUrl);
+        Navbar.Background = string.IsNullOrEmpty(Settings.NavbarBackgroundImageUrl)
+            ? ReadBrush(Settings.NavbarBackgroundColor)
+            : ReadImage(Settings.NavbarBackgroundImageUrl) is { } image
+                ? new ImageBrush(image) { Stretch = Stretch.UniformToFill }
+                : null;
+    }
+
+    /// <summary>A brush from "#RRGGBB" or a colour name; null, logged, when it can't be read.</summary>
+    private static Brush? ReadBrush(string? color)
+    {
+        if (string.IsNullOrEmpty(color)) return null;
+        try
+        {
+            return (Brush?)new BrushConverter().ConvertFromString(color);
+        }
+        catch (Exception ex)
+        {
+            KioskLog.w(nameof(MainWindow), $"Navbar colour '{color}' left out: {ex.Message}");
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// An image loading from the URL; a bad URL, or a download that fails, is logged and shows
+    /// nothing.
+    /// </summary>
+    private static BitmapImage? ReadImage(string? url)
+    {
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
+        {
+            if (!string.IsNullOrEmpty(url))
+                KioskLog.w(nameof(MainWindow), $"Navbar image '{url}' left out: not a URL");
+            return null;
+        }
+        var image = new BitmapImage(uri);
+        EventHandler<ExceptionEventArgs> failed = (_, e) =>
+            KioskLog.w(nameof(MainWindow), $"Navbar image '{url}' left out: {e.ErrorException.Message}");
+        image.DownloadFailed += failed;
+        image.DecodeFailed += failed;
+        return image;
+    }
+
+    private void OnActivity()
+    {
+        if (ScreensaverPanel.Visibility == Visibility.Visible) SetScreensaver(false);
+        RestartIdleTimer();
+    }
+
+    private void RestartIdleTimer()
+    {
+        _idleTimer.Stop();
+        if (!Settings.ScreensaverEnabled || Settings.ScreensaverTimeoutSec <= 0) return;
+        _idleTimer.Interval = TimeSpan.FromSeconds(Settings.ScreensaverTimeoutSec);
+        _idleTimer.Start();
+    }
+
+    /// <summary>
+    /// The screensaver covers the whole window and plays ScreensaverVideoUrl in a loop, or shows
+    /// black when none is set.
+    /// </summary>
+    private void SetScreensaver(bool active)
+    {
+        _idleTimer.Stop();
+        ScreensaverPanel.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
+        ScreensaverVideo.Source =
+            active && Uri.TryCreate(Settings.ScreensaverVideoUrl, UriKind.Absolute, out var video) ? video : null;
+        if (ScreensaverVideo.Source != null) ScreensaverVideo.Play(); else ScreensaverVideo.Stop();
+        ShowPage();
+        _sync.ScreensaverActive = active;
+        _sync.SendScreensaverState(active);
+        KioskLog.i(nameof(MainWindow), active ? "Screensaver started" : "Screensaver ended");
     }
 
     private void ApplyKioskLock()
@@ -123,7 +243,8 @@ public partial class MainWindow : Window, IAdminHost
     // ---------- IAdminHost ----------
 
     public string DeviceInfo =>
-        $"Device {Settings.DeviceId} • S/N {Settings.SerialNumber} • v{AppVersion.VersionName} • {(_sync.IsConnected ? "online" : "offline")}";
+        $"Device {Settings.DeviceId} • S/N {Settings.SerialNumber} • v{AppVersion.VersionName} • " +
+        (_sync.IsConnected ? "online" : "offline");
 
     public KioskSettings Settings => SettingsService.Current;
 
@@ -135,7 +256,8 @@ public partial class MainWindow : Window, IAdminHost
             Say("Select Experience", "No experiences have been loaded from the server yet.");
             return;
         }
-        var dialog = new PromptWindow("Select Experience", "Choose what this kiosk shows", choices: profiles.Select(p => p.Name).ToList());
+        var dialog = new PromptWindow("Select Experience", "Choose what this kiosk shows",
+            choices: profiles.Select(p => p.Name).ToList());
         if (dialog.ShowDialog() != true || dialog.Choice < 0) return;
         ApplyProfile(profiles[dialog.Choice]);
     }
@@ -231,6 +353,7 @@ public partial class MainWindow : Window, IAdminHost
     {
         Settings.IsPaired = !Settings.IsPaired;
         SettingsService.Save();
+        ShowPage();
         _sync.SendRegistration();
         done();
     }
