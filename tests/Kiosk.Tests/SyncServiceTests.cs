@@ -70,6 +70,27 @@ public sealed class SyncServiceTests : IClassFixture<StandInServer>, IDisposable
     }
 
     [Fact]
+    public void ServerEventsBecomeCommandsForThisDevice()
+    {
+        Connect();
+
+        _server.Send("settings_updated {\"kioskLocked\":false}");
+        var (command, payload) = NextCommand();
+        Assert.Equal(("UPDATE_SETTINGS", false), (command, payload!.Value.GetProperty("kioskLocked").GetBoolean()));
+
+        _server.Send("device_settings_changed {\"deviceId\":\"win_ffffffff\",\"settings\":{\"navbarTitle\":\"Other\"}}");
+        _server.Send($"device_settings_changed {{\"deviceId\":\"{DeviceId}\",\"settings\":{{\"navbarTitle\":\"Lobby\"}}}}");
+        (command, payload) = NextCommand();
+        Assert.Equal(("UPDATE_SETTINGS", "Lobby"), (command, payload!.Value.GetProperty("navbarTitle").GetString()));
+
+        _server.Send("preload_profiles {\"profiles\":[{\"id\":\"p1\"}]}");
+        Assert.Equal("PRELOAD_PROFILES", NextCommand().Command);
+        _server.Send("activate_profile {\"profileId\":\"p1\"}");
+        (command, payload) = NextCommand();
+        Assert.Equal(("ACTIVATE_PROFILE", "p1"), (command, payload!.Value.GetProperty("profileId").GetString()));
+    }
+
+    [Fact]
     public void RegisteredPairsTheDeviceAndKeepsACustomUrl()
     {
         SettingsService.Current.TargetUrl = "https://example.org/custom";
