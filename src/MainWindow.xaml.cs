@@ -35,7 +35,9 @@ public partial class MainWindow : Window, IAdminHost
         InitializeComponent();
         _kioskMode = new KioskModeService(this);
         _inputHook = new InputHookService(this);
-        _inputHook.AdminGesture += OpenAdmin;
+        // The gesture is raised inside the mouse hook, which must return at once: the PIN pad opens
+        // on the next dispatcher pass.
+        _inputHook.AdminGesture += () => Dispatcher.BeginInvoke(new Action(OpenAdmin));
         _inputHook.Activity += OnActivity;
         _idleTimer.Tick += (_, _) => SetScreensaver(true);
         ScreensaverVideo.MediaEnded += (_, _) =>
