@@ -57,11 +57,13 @@ public partial class MainWindow : Window, IAdminHost
         _sync.CommandReceived += (command, payload) =>
             Dispatcher.BeginInvoke(new Action(() => OnCommand(command, payload)));
 
+        // The hooks and the sync start first, so the admin corner still works when the target URL
+        // can't be read.
         Loaded += (_, _) =>
         {
-            ShowSettings();
             _inputHook.Install();
             _sync.Start();
+            ShowSettings();
         };
         Closed += (_, _) =>
         {
@@ -130,16 +132,16 @@ public partial class MainWindow : Window, IAdminHost
     }
 
     /// <summary>
-    /// Shows the URL, lock state, navbar, screensaver timeout and pairing state of the current
-    /// settings.
+    /// Shows the lock state, navbar, screensaver timeout, pairing state and URL of the current
+    /// settings; the URL last, so the rest is shown even when it can't be read.
     /// </summary>
     private void ShowSettings()
     {
-        Web.Source = new Uri(Settings.TargetUrl);
         ApplyKioskLock();
         ShowNavbar();
         RestartIdleTimer();
         ShowPage();
+        Web.Source = new Uri(Settings.TargetUrl);
     }
 
     /// <summary>
@@ -285,9 +287,10 @@ public partial class MainWindow : Window, IAdminHost
     {
         var url = Ask("Target URL", "The page this kiosk shows", Settings.TargetUrl);
         if (url == null) return;
+        // The Uri first: an entry that is no URL throws before it is saved.
+        Web.Source = new Uri(url);
         Settings.TargetUrl = url;
         SettingsService.Save();
-        Web.Source = new Uri(url);
         _sync.SendHeartbeat();
     }
 
