@@ -37,10 +37,11 @@ public partial class App : Application
             // Another instance is already running: bring it to the foreground and exit.
             try
             {
-                // Only the first matching process is raised; if none match, the loop does nothing
-                // and this copy still exits.
+                // Only the first matching process other than this copy is raised; if none match,
+                // the loop does nothing and this copy still exits.
                 foreach (var proc in Process.GetProcessesByName(@"ElmeVik"))
                 {
+                    if (proc.Id == Environment.ProcessId) continue;
                     Services.NativeMethods.SetForegroundWindow(proc.MainWindowHandle);
                     break;
                 }

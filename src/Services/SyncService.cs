@@ -63,6 +63,7 @@ public sealed class SyncService : IDisposable
         {
             try
             {
+                _ws?.Dispose();
                 _ws = new ClientWebSocket();
                 _ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(15);
                 
@@ -109,6 +110,8 @@ public sealed class SyncService : IDisposable
     private async Task ReceiveLoopAsync(ClientWebSocket ws, CancellationToken ct)
     {
         var buffer = new byte[16 * 1024];
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
+        var decoder = Encoding.UTF8.GetDecoder();
         var message = new StringBuilder();
 
         while (ws.State == WebSocketState.Open && !ct.IsCancellationRequested)
@@ -124,9 +127,9 @@ public sealed class SyncService : IDisposable
 
             if (result.MessageType == WebSocketMessageType.Text)
             {
-                // Fragments are decoded one by one, so a multi-byte UTF-8 character split across
-                // 16 KB reads can come out garbled.
-                message.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                // The decoder holds back a multi-byte UTF-8 character split across 16 KB reads
+                // until its last byte arrives.
+                message.Append(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage));
                 if (result.EndOfMessage)
                 {
                     var text = message.ToString();
@@ -376,7 +379,7 @@ public sealed class SyncService : IDisposable
             serialNumber = s.SerialNumber,
             model = MachineInfo.Model,
             osVersion = MachineInfo.OsVersion,
-            appVersion = "v1.0.5",
+            appVersion = "v" + AppVersion.VersionName,
             deviceType = "windows",
             screenOrientation = s.ScreenOrientation,
             volume = 100,

@@ -77,7 +77,7 @@ public partial class AdminMenuWindow : Window
             printerReady ? "#064E3B" : "#78350F",
             printerReady ? "#34D399" : "#FBBF24");
 
-        TvUpdateSubtitle.Text = $"Installed: v1.0.5 (Build {AppVersion.VersionCode}) • Tap to check";
+        TvUpdateSubtitle.Text = $"Installed: v{AppVersion.VersionName} (Build {AppVersion.VersionCode}) • Tap to check";
     }
 
     /// <summary>
