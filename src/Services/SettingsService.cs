@@ -123,8 +123,7 @@ public static class SettingsService
             // generation branch below in this same call.
             if (reason != null)
             {
-                const string tag = "Settings";
-                KioskLog.i(tag, $"Resetting device identity {Current.DeviceId}: {reason}. This PC will show a new pairing code.");
+                KioskLog.i("Settings", $"Resetting device identity {Current.DeviceId}: {reason}. This PC will show a new pairing code.");
                 Current.PreviousDeviceId = Current.DeviceId;
                 Current.DeviceId = "";
                 Current.SerialNumber = "";
@@ -142,8 +141,7 @@ public static class SettingsService
             // IdentityKey is only written when a new ID is minted, so an ID that survives the
             // check keeps its original key even if the preferred hardware source changes later.
             Current.IdentityKey = desired;
-            const string tag2 = "Settings";
-            KioskLog.i(tag2, $"Generated device ID: {Current.DeviceId} (from {(desired.StartsWith("uuid:") ? "motherboard UUID" : desired.StartsWith("sn:") ? "hardware serial" : "Windows ID + network adapter")})");
+            KioskLog.i("Settings", $"Generated device ID: {Current.DeviceId} (from {(desired.StartsWith("uuid:") ? "motherboard UUID" : desired.StartsWith("sn:") ? "hardware serial" : "Windows ID + network adapter")})");
         }
 
         if (hw.Serial != null)

@@ -314,7 +314,7 @@ public sealed class SyncService : IDisposable
         if (data.TryGetProperty("activeProfileId", out var aProf))
         {
             var newId = aProf.GetString();
-            if (newId != null && !string.IsNullOrEmpty(newId) && newId != SettingsService.Current.ActiveProfileId)
+            if (!string.IsNullOrEmpty(newId) && newId != SettingsService.Current.ActiveProfileId)
             {
                 SettingsService.Current.ActiveProfileId = newId;
                 if (data.TryGetProperty("activeProfileName", out var n) && n.GetString() is { } name) SettingsService.Current.ActiveProfileName = name;
