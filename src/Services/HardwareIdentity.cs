@@ -84,57 +84,57 @@ public static class HardwareIdentity
     /// <summary>Pure parser over a raw SMBIOS table buffer. Testable without the syscall.</summary>
     private static Info Parse(byte[] raw)
     {
-        var b = new Cursor { raw = raw };
+        var cursor = new Cursor { raw = raw };
         // The 8-byte header holds the version at bytes 1 and 2 and the table length at bytes 4 to
         // 7; anything shorter carries no structures.
-        if (b.raw.Length < 8) return new Info(null, null, null, null);
+        if (cursor.raw.Length < 8) return new Info(null, null, null, null);
 
-        byte smbiosMajor = b.raw[1];
-        byte smbiosMinor = b.raw[2];
-        int tableLen = BitConverter.ToInt32(b.raw, 4);
+        byte smbiosMajor = cursor.raw[1];
+        byte smbiosMinor = cursor.raw[2];
+        int tableLen = BitConverter.ToInt32(cursor.raw, 4);
         // The walk stops at the end of the declared table or of the buffer, whichever comes first,
         // so a bad length cannot reach past the array; a negative length counts as 0.
-        int limit = Math.Min(b.raw.Length, 8 + Math.Max(0, tableLen));
+        int limit = Math.Min(cursor.raw.Length, 8 + Math.Max(0, tableLen));
 
         // Serial preference: system (type 1), then chassis (type 3), then board (type 2).
         string? type3Serial = null, type2Serial = null, type1Serial = null;
         string? type1Uuid = null, type1Mfr = null, type1Model = null;
 
-        b.pos = 8;
-        while (b.pos + 4 <= limit)
+        cursor.pos = 8;
+        while (cursor.pos + 4 <= limit)
         {
-            byte type = b.raw[b.pos];
-            var hdr = new Header { len = b.raw[b.pos + 1] };
+            byte type = cursor.raw[cursor.pos];
+            var hdr = new Header { len = cursor.raw[cursor.pos + 1] };
             // Each structure header is at least 4 bytes, so a shorter or overrunning length means
             // corrupt data and ends the walk.
-            if (hdr.len < 4 || b.pos + hdr.len > limit) break;
-            hdr.strings = ReadStrings(b.raw, b.pos + hdr.len, limit, out int next);
+            if (hdr.len < 4 || cursor.pos + hdr.len > limit) break;
+            hdr.strings = ReadStrings(cursor.raw, cursor.pos + hdr.len, limit, out int next);
 
             switch (type)
             {
                 case 1:
-                    type1Mfr = StringField(4, ref b, ref hdr);
-                    type1Model = StringField(5, ref b, ref hdr);
+                    type1Mfr = StringField(4, ref cursor, ref hdr);
+                    type1Model = StringField(5, ref cursor, ref hdr);
                     // Offsets 4, 5 and 7 hold 1-based string indexes for manufacturer, product and
                     // serial.
-                    type1Serial = StringField(7, ref b, ref hdr);
+                    type1Serial = StringField(7, ref cursor, ref hdr);
                     // The 16-byte UUID starts at offset 8 and needs a formatted area of at least
                     // 24 bytes.
                     if (hdr.len >= 24)
-                        type1Uuid = FormatUuid(b.raw, b.pos + 8,
+                        type1Uuid = FormatUuid(cursor.raw, cursor.pos + 8,
                             smbiosMajor > 2 || (smbiosMajor == 2 && smbiosMinor >= 6));
                     break;
                 case 2:
                     // ??= keeps the first board or chassis structure when several are present.
-                    type2Serial ??= StringField(7, ref b, ref hdr);
+                    type2Serial ??= StringField(7, ref cursor, ref hdr);
                     break;
                 case 3:
-                    type3Serial ??= StringField(7, ref b, ref hdr);
+                    type3Serial ??= StringField(7, ref cursor, ref hdr);
                     break;
             }
             // Type 127 is the end-of-table marker.
             if (type == 127) break;
-            b.pos = next;
+            cursor.pos = next;
         }
 
         // Cleaning happens before the junk check, so padded values such as " None " are rejected
@@ -219,9 +219,9 @@ public static class HardwareIdentity
     }
 
     // Reads a 1-based string-pool index at <offset> within the current structure.
-    private static string? StringField(int offset, ref Cursor b, ref Header s) =>
-        (offset < s.len && b.raw[b.pos + offset] > 0 && b.raw[b.pos + offset] <= s.strings!.Count)
-            ? s.strings[b.raw[b.pos + offset] - 1]
+    private static string? StringField(int offset, ref Cursor cursor, ref Header hdr) =>
+        (offset < hdr.len && cursor.raw[cursor.pos + offset] > 0 && cursor.raw[cursor.pos + offset] <= hdr.strings!.Count)
+            ? hdr.strings[cursor.raw[cursor.pos + offset] - 1]
             : null;
 
     private struct Header { public byte len; public List<string>? strings; }
