@@ -42,7 +42,7 @@ public partial class App : Application
                 foreach (var proc in Process.GetProcessesByName(@"ElmeVik"))
                 {
                     if (proc.Id == Environment.ProcessId) continue;
-                    Services.NativeMethods.SetForegroundWindow(proc.MainWindowHandle);
+                    NativeMethods.SetForegroundWindow(proc.MainWindowHandle);
                     break;
                 }
             }

@@ -84,7 +84,7 @@ public partial class AdminMenuWindow : Window
     /// Each call builds new brushes from hex strings; a string ColorConverter cannot parse makes
     /// ConvertFromString throw.
     /// </summary>
-    private static void SetBadge(Border badge, System.Windows.Controls.TextBlock text, string value, string bgHex, string fgHex)
+    private static void SetBadge(Border badge, TextBlock text, string value, string bgHex, string fgHex)
     {
         badge.Background = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(bgHex));
         text.Text = value;

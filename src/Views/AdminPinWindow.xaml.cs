@@ -28,7 +28,6 @@ public partial class AdminPinWindow : Window
         _pinLength = System.Math.Max(4, _targetPin.Length);
         Owner = Application.Current.MainWindow;
         BuildDots();
-        Loaded += (_, _) => { };
     }
 
     private void BuildDots()
