@@ -59,8 +59,8 @@ public static class FamilySearchPdfCardParser
                 {
                     // Only the first bfchar section in the stream is read; bfrange entries are not
                     // mapped.
-                    string cmapGlyph = Between(text, "beginbfchar", "endbfchar");
-                    foreach (Match pair in BfCharRegex.Matches(cmapGlyph))
+                    string bfCharSection = Between(text, "beginbfchar", "endbfchar");
+                    foreach (Match pair in BfCharRegex.Matches(bfCharSection))
                     {
                         string glyph = pair.Groups[1].Value.ToUpperInvariant();
                         string unicodeHex = pair.Groups[2].Value;
